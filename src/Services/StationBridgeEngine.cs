@@ -108,9 +108,9 @@ public sealed class StationBridgeEngine : IAsyncDisposable
         }
         _heartbeatTask = _audioTask = _meterTask = null;
         cts?.Dispose();
-        // Closing the peer with stopTransmit drops PTT before the CAT link is disconnected, so the
+        // Closing the peer drops PTT before the CAT link is disconnected, so the
         // radio is not left keyed.
-        await _audio.ClosePeerAsync(stopTransmit: true);
+        await _audio.ClosePeerAsync(sendHangup: true);
         await _live.StopAsync();
         await _rig.DisconnectAsync();
         _lastSignalId = 0;
