@@ -1,0 +1,131 @@
+// Stand-in for the SIPSorcery WebRTC library, written only from this program's callers. It carries
+// audio and data-channel traffic over a loopback UDP JSON transport instead of ICE/DTLS/SCTP/SRTP.
+
+using System.Net;
+using SIPSorceryMedia.Abstractions;
+
+namespace SIPSorcery.Net;
+
+public enum RTCSdpType { offer, pranswer, answer, rollback }
+
+public enum RTCIceCredentialType { password, oauth }
+
+public enum RTCIceCandidateType { host, srflx, prflx, relay }
+
+public enum RTCIceGatheringState { @new, gathering, complete }
+
+public enum RTCIceConnectionState { closed, failed, disconnected, @new, checking, connected }
+
+public enum RTCPeerConnectionState { closed, failed, disconnected, @new, connecting, connected }
+
+public enum RTCDataChannelState { connecting, open, closing, closed }
+
+public enum DataChannelPayloadProtocols
+{
+    WebRTC_DCEP,
+    WebRTC_String,
+    WebRTC_Binary_Partial,
+    WebRTC_Binary,
+    WebRTC_String_Partial,
+    WebRTC_String_Empty,
+    WebRTC_Binary_Empty
+}
+
+public enum SDPMediaTypesEnum { audio, video, application, data, control, image, message }
+
+/// <summary>RTP payload type numbers of the static formats (RFC 3551).</summary>
+public enum SDPWellKnownMediaFormatsEnum { PCMU = 0, GSM = 3, G723 = 4, PCMA = 8, G722 = 9, G729 = 18 }
+
+public enum MediaStreamStatusEnum { SendRecv, SendOnly, RecvOnly, Inactive }
+
+/// <summary>Peer options. Only the ICE server list is kept; the bind address is ignored because
+/// the transport always binds 127.0.0.1, and no STUN lookup ever happens.</summary>
+public sealed class RTCConfiguration
+{
+    public List<RTCIceServer> iceServers { get; set; } = new();
+    public IPAddress? X_BindAddress { get; set; }
+    public bool X_DisableExternalIPResolutionOnStun { get; set; }
+}
+
+/// <summary>One STUN/TURN server entry; recorded but never contacted.</summary>
+public sealed class RTCIceServer
+{
+    public string urls { get; set; } = string.Empty;
+    public string? username { get; set; }
+    public string? credential { get; set; }
+    public RTCIceCredentialType credentialType { get; set; }
+}
+
+public sealed class RTCSessionDescriptionInit
+{
+    public RTCSdpType type { get; set; }
+    public string sdp { get; set; } = string.Empty;
+}
+
+/// <summary>A local candidate handed out through <c>onicecandidate</c>.</summary>
+public sealed class RTCIceCandidate
+{
+    public string candidate { get; set; } = string.Empty;
+    public string? sdpMid { get; set; }
+    public ushort sdpMLineIndex { get; set; }
+    public string? usernameFragment { get; set; }
+    public RTCIceCandidateType type { get; set; }
+}
+
+/// <summary>A remote candidate as signalled by the browser.</summary>
+public sealed class RTCIceCandidateInit
+{
+    public string candidate { get; set; } = string.Empty;
+    public string? sdpMid { get; set; }
+    public ushort sdpMLineIndex { get; set; }
+    public string? usernameFragment { get; set; }
+}
+
+/// <summary>A received RTP packet; only the payload is carried by the transport.</summary>
+public sealed class RTPPacket
+{
+    public byte[] Payload { get; set; } = Array.Empty<byte>();
+}
+
+/// <summary>One static media format offered by a track.</summary>
+public readonly struct SDPAudioVideoMediaFormat
+{
+    public SDPAudioVideoMediaFormat(SDPWellKnownMediaFormatsEnum knownFormat)
+    {
+        KnownFormat = knownFormat;
+    }
+
+    internal SDPWellKnownMediaFormatsEnum KnownFormat { get; }
+
+    /// <summary>Maps the payload type to its audio format: PCMU (0) and PCMA (8) at 8000 Hz,
+    /// G.722 (9) sampled at 16000 Hz with its historical 8000 Hz RTP clock; others give null.</summary>
+    internal AudioFormat? ToAudioFormat() => KnownFormat switch
+    {
+        SDPWellKnownMediaFormatsEnum.PCMU => new AudioFormat(AudioCodecsEnum.PCMU, 0, 8000, 8000),
+        SDPWellKnownMediaFormatsEnum.PCMA => new AudioFormat(AudioCodecsEnum.PCMA, 8, 8000, 8000),
+        SDPWellKnownMediaFormatsEnum.G722 => new AudioFormat(AudioCodecsEnum.G722, 9, 16000, 8000),
+        _ => null
+    };
+}
+
+/// <summary>A local track: its media kind, formats and direction shape the answer SDP and the
+/// formats announced once the remote side connects.</summary>
+public sealed class MediaStreamTrack
+{
+    public MediaStreamTrack(
+        SDPMediaTypesEnum kind,
+        bool isRemote,
+        List<SDPAudioVideoMediaFormat> capabilities,
+        MediaStreamStatusEnum streamStatus = MediaStreamStatusEnum.SendRecv)
+    {
+        Kind = kind;
+        IsRemote = isRemote;
+        Capabilities = capabilities.ToList();
+        StreamStatus = streamStatus;
+    }
+
+    internal SDPMediaTypesEnum Kind { get; }
+    internal bool IsRemote { get; }
+    internal List<SDPAudioVideoMediaFormat> Capabilities { get; }
+    internal MediaStreamStatusEnum StreamStatus { get; }
+}
