@@ -119,7 +119,7 @@ public sealed class RemoteAudioTests
             var live = (await Service.CallAsync("live-get", new { slug = spec.Slug })).GetProperty("broadcast");
             return live.GetProperty("frequencyHz").ValueKind == JsonValueKind.Number ? (JsonElement?)live : null;
         });
-        Assert.Equal(radio.FrequencyHz, broadcast.Value.GetProperty("frequencyHz").GetInt64());
+        Assert.Equal(radio.FrequencyHz, broadcast!.Value.GetProperty("frequencyHz").GetInt64());
 
         var viewer = (await Service.CallAsync("live-join", new { slug = spec.Slug })).GetProperty("viewerToken").GetString();
         await Service.CallAsync("viewer-signal-send",
@@ -130,7 +130,7 @@ public sealed class RemoteAudioTests
             return poll.GetProperty("signals").EnumerateArray().Cast<JsonElement?>()
                 .FirstOrDefault(s => s!.Value.GetProperty("type").GetString() == "answer");
         });
-        Assert.Contains("m=audio", answer.Value.GetProperty("payload").GetProperty("sdp").GetString());
+        Assert.Contains("m=audio", answer!.Value.GetProperty("payload").GetProperty("sdp").GetString());
 
         await engine.Live.StopAsync();
         var ended = await Service.CallAsync("live-get", new { slug = spec.Slug });

@@ -12,7 +12,7 @@ public sealed class StationBridgeEngineTests
         {
             var result = (await Service.CallAsync("remote-command-result", new { id }, account)).GetProperty("result");
             return result.ValueKind == JsonValueKind.Object ? (JsonElement?)result : null;
-        })).Value;
+        }))!.Value;
 
     private static async Task<long> QueueAsync(int account, string type, string value) =>
         (await Service.CallAsync("remote-command-queue", new { commandType = type, commandValue = value }, account)).GetProperty("id").GetInt64();
@@ -45,7 +45,7 @@ public sealed class StationBridgeEngineTests
             return s.ValueKind == JsonValueKind.Object && s.GetProperty("frequencyHz").ValueKind == JsonValueKind.Number
                 && s.GetProperty("frequencyHz").GetInt64() == 14_074_000 ? (JsonElement?)s : null;
         }, 15_000);
-        Assert.Equal("20m", state.Value.GetProperty("band").GetString());
+        Assert.Equal("20m", state!.Value.GetProperty("band").GetString());
         Assert.True(state.Value.GetProperty("bridgeReady").GetBoolean());
     }
 
