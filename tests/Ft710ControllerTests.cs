@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using DorviVel.StationBridge.Models;
@@ -40,6 +41,14 @@ public sealed class Ft710ControllerTests
         await rig.TuneAntennaAsync();
         Assert.Equal(15, await rig.SendCwAsync("cq cq de test k", 22));
         await WaitUntil(() => sim.CwText.Contains("CQ CQ DE TEST K") && sim.KeyerSpeed == 22);
+        if (family == "kenwood")
+        {
+            // The second piece waits until the first one's 24 characters are keyed: 4.8 s at 60 wpm.
+            var watch = Stopwatch.StartNew();
+            Assert.Equal(28, await rig.SendCwAsync("CQ CQ CQ DE W1AW W1AW W1AW K", 60));
+            Assert.True(watch.Elapsed >= TimeSpan.FromSeconds(4.7), $"Second piece sent after {watch.Elapsed}.");
+            Assert.EndsWith("W1AW W1 AW K ", sim.CwText);
+        }
         if (family == "yaesu")
         {
             await rig.ControlVoiceAsync("play", 3);
@@ -152,8 +161,11 @@ public sealed class Ft710ControllerTests
         using var sim = SimulatedRadio.Start("yaesu");
         await using var rig = new Ft710Controller();
         rig.Configure(RadioCatalog.Find("Yaesu FT-710"), 0, PttMethod.Cat, string.Empty, 0);
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(1.5));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => rig.ConnectAsync(sim.PortPath, 9600, timeout.Token));
+        // No token, as a manual Start passes none: the controller's own 4 s limit still ends it.
+        var watch = Stopwatch.StartNew();
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => rig.ConnectAsync(sim.PortPath, 9600, CancellationToken.None));
+        Assert.Contains("did not answer a frequency read", error.Message);
+        Assert.InRange(watch.Elapsed, TimeSpan.FromSeconds(3.5), TimeSpan.FromSeconds(6));
     }
 
     [Theory]
