@@ -1,10 +1,8 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Net.Http;
-using System.Reflection;
 using System.Security.Cryptography;
 using Avalonia.Controls;
-using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -281,10 +279,6 @@ public sealed partial class MainWindow : Window
     private void WireHandlers()
     {
         SignInButton.Click += async (_, _) => await SignInAsync();
-        PasswordBox.KeyDown += async (_, e) =>
-        {
-            if (e.Key == Key.Enter && SignInButton.IsEnabled) await SignInAsync();
-        };
         SignOutButton.Click += SignOutButtonOnClick;
         StartStopButton.Click += StartStopButtonOnClick;
         TestRadioButton.Click += async (_, _) => await RunSafelyAsync("Radio test", TestRadioAsync);
@@ -370,12 +364,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            LoginStatusText.Text = ex switch
-            {
-                TaskCanceledException => "The DorviVel sign-in service did not answer in time. Check the internet connection and try again.",
-                HttpRequestException => "Could not reach the DorviVel sign-in service: " + ex.Message,
-                _ => ex.Message
-            };
+            LoginStatusText.Text = ex.Message;
             LoginStatusBorder.IsVisible = true;
         }
         finally
@@ -724,15 +713,7 @@ public sealed partial class MainWindow : Window
     /// The release manifest sits beside the service: the last part of the API address is replaced,
     /// so https://host/api/station-bridge-native.php checks https://host/api/station-bridge-update.php.
     /// </summary>
-    private string UpdateManifestUrl
-    {
-        get
-        {
-            if (!Uri.TryCreate(_settings.ApiUrl, UriKind.Absolute, out var api) || api.Scheme != Uri.UriSchemeHttps)
-                throw new InvalidOperationException("The Station Bridge address must be a secure HTTPS address to check for updates.");
-            return new Uri(api, "station-bridge-update.php").ToString();
-        }
-    }
+    private string UpdateManifestUrl => new Uri(new Uri(_settings.ApiUrl), "station-bridge-update.php").ToString();
 
     private static string ReadReleaseVersion()
     {

@@ -17,7 +17,6 @@ public sealed class PcmRadioOutput : IDisposable
     private int _outputIndex = int.MinValue;
     private int _sampleRate;
     private bool _gateOpen;
-    private bool _disposed;
     private long _packetCount;
     private DateTimeOffset _lastFrameAt = DateTimeOffset.MinValue;
     private double _peakDb = FloorDb;
@@ -55,20 +54,14 @@ public sealed class PcmRadioOutput : IDisposable
     /// </summary>
     public void Configure(int outputIndex, int sampleRate)
     {
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(sampleRate);
         lock (_sync)
         {
-            ObjectDisposedException.ThrowIf(_disposed, this);
             if (OutputPlaying() && _outputIndex == outputIndex && _sampleRate == sampleRate)
                 return;
 
             CloseOutput();
             _outputIndex = outputIndex;
             _sampleRate = sampleRate;
-            // WaveOut lives in winmm.dll, which only Windows has; elsewhere the path stays
-            // counted but unplayed.
-            if (!OperatingSystem.IsWindows())
-                return;
             WaveOut? output = null;
             try
             {
@@ -93,11 +86,7 @@ public sealed class PcmRadioOutput : IDisposable
             catch (Exception)
             {
                 // Missing devices and a missing winmm.dll both end here; the caller reads IsReady.
-                // The platform check is repeated because the analyser does not carry it into catch.
-                if (OperatingSystem.IsWindows())
-                {
-                    try { output?.Dispose(); } catch { }
-                }
+                try { output?.Dispose(); } catch { }
                 _output = null;
                 _buffer = null;
             }
@@ -153,14 +142,14 @@ public sealed class PcmRadioOutput : IDisposable
     }
 
     private bool OutputPlaying()
-        => OperatingSystem.IsWindows() && _output is not null && _output.PlaybackState == PlaybackState.Playing;
+        => _output is not null && _output.PlaybackState == PlaybackState.Playing;
 
     private void CloseOutput()
     {
         var output = _output;
         _output = null;
         _buffer = null;
-        if (output is null || !OperatingSystem.IsWindows())
+        if (output is null)
             return;
         // A failing stop must not prevent the device handle from being released.
         try { output.Stop(); } catch { }
@@ -171,9 +160,6 @@ public sealed class PcmRadioOutput : IDisposable
     {
         lock (_sync)
         {
-            if (_disposed)
-                return;
-            _disposed = true;
             _gateOpen = false;
             CloseOutput();
         }

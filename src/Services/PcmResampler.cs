@@ -10,17 +10,10 @@ public static class PcmResampler
     /// Returns the frame at <paramref name="toRate"/>. The output length is the input length scaled
     /// by toRate / fromRate and rounded, and never less than one sample for a non-empty frame; for
     /// example 960 samples at 48 kHz become 160 samples at 8 kHz. Each output sample lies between
-    /// the two nearest input samples. The input array itself is returned when the rates match or
-    /// the frame is empty.
+    /// the two nearest input samples.
     /// </summary>
     public static short[] Resample(short[] pcm, int fromRate, int toRate)
     {
-        ArgumentNullException.ThrowIfNull(pcm);
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(fromRate);
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(toRate);
-        if (fromRate == toRate || pcm.Length == 0)
-            return pcm;
-
         // The length is computed in double so large frames at high rates cannot overflow an int
         // product.
         var outputLength = Math.Max(1, (int)Math.Round(pcm.Length * (double)toRate / fromRate, MidpointRounding.AwayFromZero));
@@ -41,7 +34,7 @@ public static class PcmResampler
 
             var fraction = position - index;
             var value = pcm[index] + (pcm[index + 1] - pcm[index]) * fraction;
-            output[i] = (short)Math.Clamp(Math.Round(value), short.MinValue, short.MaxValue);
+            output[i] = (short)Math.Round(value);
         }
 
         return output;

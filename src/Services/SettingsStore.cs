@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using DorviVel.StationBridge.Models;
 
 namespace DorviVel.StationBridge.Services;
@@ -14,42 +13,16 @@ namespace DorviVel.StationBridge.Services;
 /// </summary>
 public sealed class SettingsStore
 {
-    // Property names are matched case-insensitively, and enums are read as numbers (as written)
-    // or as their names, so a hand-edited file still loads.
-    private static readonly JsonSerializerOptions ReadOptions = new()
-    {
-        PropertyNameCaseInsensitive = true,
-        ReadCommentHandling = JsonCommentHandling.Skip,
-        AllowTrailingCommas = true,
-        Converters = { new JsonStringEnumConverter() }
-    };
-
     private static readonly JsonSerializerOptions WriteOptions = new() { WriteIndented = true };
 
-    // Ties the protected token to this program, so another program running as the same user
-    // cannot unprotect it by accident with an empty entropy.
-    private static readonly byte[] TokenEntropy = Encoding.UTF8.GetBytes("DorviVel.StationBridge.BridgeToken.v1");
-
-    // Saves from different handlers can overlap; one at a time keeps them off the shared temp file.
-    private readonly SemaphoreSlim _saveGate = new(1, 1);
-
-    public SettingsStore()
-        : this(DefaultFilePath)
-    {
-    }
-
-    public SettingsStore(string filePath)
-    {
-        FilePath = filePath;
-    }
-
-    public static string DefaultFilePath { get; } = Path.Combine(
+    private static readonly string FilePath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "DorviVel",
         "StationBridge",
         "settings.json");
 
-    public string FilePath { get; }
+    // Saves from different handlers can overlap; one at a time keeps them off the same file.
+    private readonly SemaphoreSlim _saveGate = new(1, 1);
 
     /// <summary>
     /// Reads the saved settings. A file that is missing, empty, not JSON or not readable yields a
@@ -60,12 +33,7 @@ public sealed class SettingsStore
         try
         {
             if (!File.Exists(FilePath)) return new BridgeSettings();
-            var settings = JsonSerializer.Deserialize<BridgeSettings>(File.ReadAllText(FilePath), ReadOptions)
-                ?? new BridgeSettings();
-            // An explicit null or blank address would leave sign-in with nowhere to go.
-            if (string.IsNullOrWhiteSpace(settings.ApiUrl)) settings.ApiUrl = new BridgeSettings().ApiUrl;
-            settings.ProtectedBridgeToken ??= string.Empty;
-            return settings;
+            return JsonSerializer.Deserialize<BridgeSettings>(File.ReadAllText(FilePath)) ?? new BridgeSettings();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or NotSupportedException)
         {
@@ -73,29 +41,15 @@ public sealed class SettingsStore
         }
     }
 
-    /// <summary>
-    /// Writes the settings to a temporary file beside the real one and then moves it into place,
-    /// so a crash mid-write leaves the previous file intact. Outside Windows the file is readable
-    /// by the owner only, because the remembered token is stored there as it is.
-    /// </summary>
+    /// <summary>Writes the settings, creating the folder if needed.</summary>
     public async Task SaveAsync(BridgeSettings settings)
     {
-        ArgumentNullException.ThrowIfNull(settings);
         await _saveGate.WaitAsync();
         try
         {
-            var folder = Path.GetDirectoryName(FilePath)!;
-            if (OperatingSystem.IsWindows()) Directory.CreateDirectory(folder);
-            else Directory.CreateDirectory(folder, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-
-            var temporaryPath = FilePath + ".tmp";
-            await using (var stream = new FileStream(temporaryPath, FileMode.Create, FileAccess.Write, FileShare.None))
-            {
-                if (!OperatingSystem.IsWindows())
-                    File.SetUnixFileMode(stream.SafeFileHandle, UnixFileMode.UserRead | UnixFileMode.UserWrite);
-                await JsonSerializer.SerializeAsync(stream, settings, WriteOptions);
-            }
-            File.Move(temporaryPath, FilePath, overwrite: true);
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+            await using var stream = new FileStream(FilePath, FileMode.Create, FileAccess.Write, FileShare.None);
+            await JsonSerializer.SerializeAsync(stream, settings, WriteOptions);
         }
         finally
         {
@@ -113,7 +67,7 @@ public sealed class SettingsStore
         if (string.IsNullOrEmpty(token)) return string.Empty;
         if (!OperatingSystem.IsWindows()) return token;
         var protectedBytes = ProtectedData.Protect(
-            Encoding.UTF8.GetBytes(token), TokenEntropy, DataProtectionScope.CurrentUser);
+            Encoding.UTF8.GetBytes(token), null, DataProtectionScope.CurrentUser);
         return Convert.ToBase64String(protectedBytes);
     }
 
@@ -129,7 +83,7 @@ public sealed class SettingsStore
         try
         {
             var bytes = ProtectedData.Unprotect(
-                Convert.FromBase64String(protectedToken.Trim()), TokenEntropy, DataProtectionScope.CurrentUser);
+                Convert.FromBase64String(protectedToken.Trim()), null, DataProtectionScope.CurrentUser);
             return Encoding.UTF8.GetString(bytes);
         }
         catch (Exception ex) when (ex is FormatException or CryptographicException)
