@@ -15,7 +15,7 @@ namespace DorviVel.StationBridge.Tests;
 
 public static class HeadlessApp
 {
-    // SettingsStore.DefaultFilePath is fixed once per process, so the settings folder moves to a
+    // The settings path is fixed once per process, so the settings folder moves to a
     // temporary one before anything reads it; each test then overwrites the settings file.
     [ModuleInitializer]
     internal static void UseTemporarySettingsFolder() =>
@@ -25,7 +25,7 @@ public static class HeadlessApp
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }
 
-/// <summary>The window as a user drives it: sign-in, settings, start/stop, takeover, update check.</summary>
+/// <summary>The window as a user drives it: sign-in and out, settings, radio test, start/stop, takeover, update check.</summary>
 public sealed class MainWindowTests
 {
     private static async Task<MainWindow> OpenAsync(string port = "", bool keepSettings = false)
@@ -83,23 +83,28 @@ public sealed class MainWindowTests
     }
 
     [AvaloniaFact]
-    public async Task AWrongPasswordIsRefusedAndTheRightOneSignsIn()
+    public async Task AWrongPasswordIsRefusedAndTheRightOneSignsInAndOut()
     {
         var window = await OpenAsync();
         try
         {
-            await SignInAsync(window, 10, "wrong-password");
+            await SignInAsync(window, 5, "wrong-password");
             Assert.True(Get<Control>(window, "LoginStatusBorder").IsVisible);
             Assert.Contains("Callsign or password is incorrect", Text(window, "LoginStatusText"));
             Assert.True(Get<Control>(window, "LoginView").IsVisible);
             Assert.False(Get<Control>(window, "BridgeView").IsVisible);
 
-            await SignInAsync(window, 10);
+            await SignInAsync(window, 5);
             Assert.True(Get<Control>(window, "BridgeView").IsVisible);
             Assert.False(Get<Control>(window, "LoginView").IsVisible);
-            Assert.Equal("Signed in as " + Service.Callsign(10), Text(window, "SignedInCallsignText"));
-            Assert.Equal("Station 10", Text(window, "BridgeNameText"));
+            Assert.Equal("Signed in as " + Service.Callsign(5), Text(window, "SignedInCallsignText"));
+            Assert.Equal("Station 5", Text(window, "BridgeNameText"));
             Assert.True(string.IsNullOrEmpty(Get<TextBox>(window, "PasswordBox").Text));
+
+            Click(window, "SignOutButton");
+            await UntilAsync(() => Get<Control>(window, "LoginView").IsVisible);
+            Assert.False(Get<Control>(window, "BridgeView").IsVisible);
+            Assert.Equal(string.Empty, new SettingsStore().Load().ProtectedBridgeToken);
         }
         finally { await CloseAsync(window); }
     }
@@ -108,10 +113,10 @@ public sealed class MainWindowTests
     public async Task SettingsAreSavedAndTheTokenIsKeptOnlyWithRemember()
     {
         var first = await OpenAsync();
-        await SignInAsync(first, 11, remember: true);
+        await SignInAsync(first, 6, remember: true);
         await CloseAsync(first);
         var saved = new SettingsStore().Load();
-        Assert.Equal(Service.Callsign(11), saved.Callsign);
+        Assert.Equal(Service.Callsign(6), saved.Callsign);
         Assert.False(string.IsNullOrEmpty(saved.ProtectedBridgeToken));
         if (!OperatingSystem.IsWindows()) Assert.Equal(saved.ProtectedBridgeToken, new SettingsStore().UnprotectToken(saved.ProtectedBridgeToken));
 
@@ -121,7 +126,7 @@ public sealed class MainWindowTests
         {
             Assert.True(Get<Control>(window, "BridgeView").IsVisible);
             Assert.False(Get<Control>(window, "LoginView").IsVisible);
-            Assert.Equal("Signed in as " + Service.Callsign(11), Text(window, "SignedInCallsignText"));
+            Assert.Equal("Signed in as " + Service.Callsign(6), Text(window, "SignedInCallsignText"));
 
             Get<ComboBox>(window, "TxLimitBox").SelectedIndex = 3;   // 5 minutes
             Get<ComboBox>(window, "ItuRegionBox").SelectedIndex = 0; // Region 1
@@ -139,13 +144,31 @@ public sealed class MainWindowTests
     }
 
     [AvaloniaFact]
+    public async Task TestRadioFindsTheRadiosBaudRate()
+    {
+        using var radio = SimulatedRadio.Start("yaesu");
+        var window = await OpenAsync(radio.PortPath);
+        try
+        {
+            await SignInAsync(window, 10);
+            // The FT-710 stand-in runs at 38,400 baud.
+            Get<ComboBox>(window, "BaudRateBox").SelectedItem = 19200;
+            Click(window, "TestRadioButton");
+            await UntilAsync(() => Text(window, "BridgeStatusText").StartsWith("Radio test passed"));
+            Assert.Contains("Please set CAT baud to 38,400", Text(window, "BridgeStatusText"));
+            Assert.Equal(38400, Get<ComboBox>(window, "BaudRateBox").SelectedItem);
+        }
+        finally { await CloseAsync(window); }
+    }
+
+    [AvaloniaFact]
     public async Task StartShowsTheRadioAndStopGoesOffline()
     {
         using var radio = SimulatedRadio.Start("yaesu");
         var window = await OpenAsync(radio.PortPath);
         try
         {
-            await SignInAsync(window, 12);
+            await SignInAsync(window, 7);
             Click(window, "StartStopButton");
             await UntilAsync(() => Text(window, "TopStatusText") == "ONLINE");
             Assert.Equal("CONNECTED", Text(window, "CatStateText"));
@@ -153,7 +176,7 @@ public sealed class MainWindowTests
             await UntilAsync(() => new string(Text(window, "FrequencyText").Where(char.IsAsciiDigit).ToArray())
                 == radio.FrequencyHz.ToString());
             Assert.Equal("20m", Text(window, "BandText"));
-            Assert.Equal("Station 12", Text(window, "BridgeNameText"));
+            Assert.Equal("Station 7", Text(window, "BridgeNameText"));
 
             Click(window, "StartStopButton");
             await UntilAsync(() => Text(window, "TopStatusText") == "OFFLINE");
@@ -170,11 +193,11 @@ public sealed class MainWindowTests
         var window = await OpenAsync(radio.PortPath);
         try
         {
-            await SignInAsync(window, 13);
+            await SignInAsync(window, 8);
             Click(window, "StartStopButton");
             await UntilAsync(() => Text(window, "TopStatusText") == "ONLINE");
 
-            await Service.SignInAsync(13);
+            await Service.SignInAsync(8);
             await UntilAsync(() => Get<Control>(window, "LoginView").IsVisible, 30_000);
             Assert.False(Get<Control>(window, "BridgeView").IsVisible);
             Assert.True(Get<Control>(window, "LoginStatusBorder").IsVisible);
@@ -193,7 +216,7 @@ public sealed class MainWindowTests
         var window = await OpenAsync();
         try
         {
-            await SignInAsync(window, 14);
+            await SignInAsync(window, 9);
             Click(window, "CheckUpdatesButton");
             await UntilAsync(() => Text(window, "BridgeStatusText").Contains("up to date"));
             Assert.Equal($"Station Bridge {Service.ReleaseVersion} is up to date.", Text(window, "BridgeStatusText"));

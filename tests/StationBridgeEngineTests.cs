@@ -4,7 +4,7 @@ using RadioSimulator;
 
 namespace DorviVel.StationBridge.Tests;
 
-/// <summary>Commands from the service's heartbeat, telemetry, and takeover, through StationBridgeEngine.</summary>
+/// <summary>Commands from the service's heartbeat and telemetry, through StationBridgeEngine.</summary>
 public sealed class StationBridgeEngineTests
 {
     private static async Task<JsonElement> ResultAsync(int account, long id) =>
@@ -24,7 +24,7 @@ public sealed class StationBridgeEngineTests
         await using var engine = new StationBridgeEngine();
         await engine.StartAsync(Service.Settings(await Service.ApiUrlAsync(), radio.PortPath), await Service.SignInAsync(4));
 
-        var frequency = await QueueAsync(4, "set_frequency", "14074000");
+        var frequency = await QueueAsync(4, "set_frequency", "7074000");
         var mode = await QueueAsync(4, "Set-Mode", "DATA-USB");
         var voice = await QueueAsync(4, "ft710_voice", "HRL_FT710_VOICE_V1:{\"action\":\"play\",\"slot\":2}");
         var unknown = await QueueAsync(4, "launch", "now");
@@ -35,7 +35,8 @@ public sealed class StationBridgeEngineTests
         Assert.Contains("Unknown", (await ResultAsync(4, unknown)).GetProperty("message").GetString());
         // Band lock is on by default: 15 MHz is outside every amateur band.
         Assert.False((await ResultAsync(4, outOfBand)).GetProperty("success").GetBoolean());
-        Assert.Equal(14_074_000, radio.FrequencyHz);
+        Assert.Equal(7_074_000, radio.FrequencyHz);
+        Assert.Equal("C", radio.Mode); // MD0C; is DATA-USB
         Assert.Equal(2, radio.VoiceSlot);
 
         // The next heartbeat reports the radio as it now stands.
@@ -43,25 +44,9 @@ public sealed class StationBridgeEngineTests
         {
             var s = (await Service.CallAsync("remote-state", null, 4)).GetProperty("state");
             return s.ValueKind == JsonValueKind.Object && s.GetProperty("frequencyHz").ValueKind == JsonValueKind.Number
-                && s.GetProperty("frequencyHz").GetInt64() == 14_074_000 ? (JsonElement?)s : null;
+                && s.GetProperty("frequencyHz").GetInt64() == 7_074_000 ? (JsonElement?)s : null;
         }, 15_000);
-        Assert.Equal("20m", state!.Value.GetProperty("band").GetString());
+        Assert.Equal("40m", state!.Value.GetProperty("band").GetString());
         Assert.True(state.Value.GetProperty("bridgeReady").GetBoolean());
-    }
-
-    [Fact]
-    public async Task ANewerSignInTakesTheStationOver()
-    {
-        using var radio = SimulatedRadio.Start("yaesu");
-        await using var engine = new StationBridgeEngine();
-        var superseded = new TaskCompletionSource();
-        engine.Superseded += () => superseded.TrySetResult();
-        await engine.StartAsync(Service.Settings(await Service.ApiUrlAsync(), radio.PortPath), await Service.SignInAsync(5));
-
-        await Service.SignInAsync(5);
-        await superseded.Task.WaitAsync(TimeSpan.FromSeconds(15));
-        await engine.StopAsync();
-        Assert.False(radio.Ptt);
-        Assert.False(engine.Rig.IsConnected);
     }
 }

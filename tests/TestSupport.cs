@@ -2,7 +2,6 @@ global using Xunit;
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using DorviVel.StationBridge.Models;
 using DorviVel.StationBridge.Services;
@@ -28,7 +27,7 @@ internal static class Service
             "--cert-out", Environment.GetEnvironmentVariable("SSL_CERT_FILE") ?? "/tmp/station-bridge-tests/service-cert.pem",
             "--release-version", ReleaseVersion
         };
-        for (var i = 1; i <= 20; i++) args.AddRange(["--account", $"{Callsign(i)}:{Password}:Station {i}"]);
+        for (var i = 1; i <= 10; i++) args.AddRange(["--account", $"{Callsign(i)}:{Password}:Station {i}"]);
         return StationServiceApp.StartAsync(args.ToArray());
     });
 
@@ -73,12 +72,12 @@ internal static class Service
         }
     }
 
-    public static BridgeSettings Settings(string apiUrl, string port, string radioModel = RadioCatalog.DefaultName) => new()
+    public static BridgeSettings Settings(string apiUrl, string port) => new()
     {
         ApiUrl = apiUrl,
         ComPort = port,
-        RadioModel = radioModel,
-        BaudRate = RadioCatalog.Find(radioModel).DefaultBaud,
+        RadioModel = RadioCatalog.DefaultName,
+        BaudRate = RadioCatalog.Find(RadioCatalog.DefaultName).DefaultBaud,
         TxLimitMinutes = 0
     };
 }
