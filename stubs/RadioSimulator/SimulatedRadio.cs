@@ -14,16 +14,15 @@ public sealed class SimulatedRadio : IDisposable
     private const byte IcomAddress = 0x94;
     private const byte Controller = 0xE0;
     private readonly object _lock = new();
-    private readonly List<string> _commands = new();
     private readonly List<byte> _pending = new();
     private readonly string[] _keyerMemory = new string[6];
+    private readonly string _family;
     private readonly int _master;
     private readonly int _slave;
     private readonly string? _link;
     private readonly Thread _reader;
     private volatile bool _disposed;
 
-    public string Family { get; }
     /// <summary>The path the program opens as its CAT port: the link when one was made.</summary>
     public string PortPath { get; }
     public long FrequencyHz { get; private set; } = 14_074_000;
@@ -35,20 +34,18 @@ public sealed class SimulatedRadio : IDisposable
     public bool TunerActive { get; private set; }
     public int VoiceSlot { get; private set; }
     public string CwText { get; private set; } = string.Empty;
-    public string MenuSetting { get; private set; } = string.Empty;
     /// <summary>
     /// The CAT rate the radio is set to (38400 for yaesu, 115200 otherwise). Bytes arriving while the
-    /// program has the line at another rate are treated as noise, as a real radio would; 0 accepts any.
+    /// program has the line at another rate are treated as noise, as a real radio would.
     /// </summary>
-    public int Baud { get; set; }
+    public int Baud { get; }
     /// <summary>While true the radio hears commands but answers nothing, like a radio switched off.</summary>
     public bool Silent { get; set; }
-    public IReadOnlyList<string> Commands { get { lock (_lock) return _commands.ToList(); } }
     public event Action<string>? CommandReceived;
 
     private SimulatedRadio(string family, string? linkPath)
     {
-        Family = family;
+        _family = family;
         Mode = family == "icom" ? "01" : "2";
         Baud = family == "yaesu" ? 38400 : 115200;
         if (openpty(out _master, out _slave, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero) != 0)
@@ -91,7 +88,7 @@ public sealed class SimulatedRadio : IDisposable
             var n = (int)read(_master, buffer, buffer.Length);
             if (n <= 0) { Thread.Sleep(50); continue; }
             var lineBaud = LineBaud();
-            if (Baud > 0 && lineBaud != Baud)
+            if (lineBaud != Baud)
             {
                 lock (_lock) Record($"(noise: line at {lineBaud} baud)");
                 continue;
@@ -99,7 +96,7 @@ public sealed class SimulatedRadio : IDisposable
             lock (_lock)
             {
                 _pending.AddRange(buffer.Take(n));
-                if (Family == "icom") DrainFrames(); else DrainAscii();
+                if (_family == "icom") DrainFrames(); else DrainAscii();
             }
         }
     }
@@ -112,7 +109,7 @@ public sealed class SimulatedRadio : IDisposable
             var command = Encoding.ASCII.GetString(_pending.GetRange(0, end + 1).ToArray()).Trim();
             _pending.RemoveRange(0, end + 1);
             Record(command);
-            var reply = Family == "yaesu" ? Yaesu(command) : Kenwood(command);
+            var reply = _family == "yaesu" ? Yaesu(command) : Kenwood(command);
             if (reply is not null && !Silent) Write(Encoding.ASCII.GetBytes(reply));
         }
     }
@@ -130,16 +127,13 @@ public sealed class SimulatedRadio : IDisposable
             case "TX" when arg is "0" or "1": SetPtt(arg == "1"); return null;
             case "SM" when c == "SM0;": return $"SM0{(Ptt ? 0 : 120):D3};";
             case "RM" when c == "RM5;": return $"RM5{(Ptt ? 180 : 0):D3}000;";
-            case "AC" when c == "AC;": return $"AC00{(TunerActive ? 1 : 0)};";
             case "AC" when arg is "000" or "001" or "002" or "003": TunerActive = arg != "000"; return null;
-            case "KS" when c == "KS;": return $"KS{KeyerSpeed:D3};";
             case "KS" when arg.Length == 3 && int.TryParse(arg, out var wpm) && wpm is >= 4 and <= 60: KeyerSpeed = wpm; return null;
             case "KM" when arg.Length > 1 && arg[0] is >= '1' and <= '5': _keyerMemory[arg[0] - '0'] = arg[1..].TrimEnd('}'); return null;
             case "KY" when arg is "0": CwText = string.Empty; return null;
             case "KY" when arg.Length == 1 && arg[0] is >= '1' and <= '5': CwText += _keyerMemory[arg[0] - '0']; return null;
             case "PB" when arg.Length == 2 && arg[0] == '0' && arg[1] is >= '0' and <= '5': VoiceSlot = arg[1] - '0'; return null;
-            case "EX" when arg.Length > 6 && arg.All(char.IsDigit): MenuSetting = arg; return null;
-            case "ID" when c == "ID;": return "ID0800;";
+            case "EX" when arg.Length > 6 && arg.All(char.IsDigit): return null;
             default: return "?;";
         }
     }
@@ -160,14 +154,10 @@ public sealed class SimulatedRadio : IDisposable
             case "IF" when c == "IF;": return $"IF{FrequencyHz:D11}     +000000000{(Ptt ? 1 : 0)}{Mode}0000000;";
             // In receive SM0 reads the S-meter; while transmitting it reads the RF power meter.
             case "SM" when c == "SM0;": return $"SM0{(Ptt ? 50 : 35):D4};";
-            case "AC" when c == "AC;": return $"AC11{(TunerActive ? 1 : 0)};";
             case "AC" when arg.Length == 3 && arg.All(ch => ch is '0' or '1'): TunerActive = arg[2] == '1'; return null;
-            case "KS" when c == "KS;": return $"KS{KeyerSpeed:D3};";
             case "KS" when arg.Length == 3 && int.TryParse(arg, out var wpm) && wpm is >= 4 and <= 60: KeyerSpeed = wpm; return null;
-            case "KY" when c == "KY;": return "KY0;";
             case "KY" when arg == "0": CwText = string.Empty; return null;
             case "KY" when arg.StartsWith(' '): CwText += arg.Trim() + " "; return null;
-            case "ID" when c == "ID;": return "ID024;";
             default: return "?;";
         }
     }
@@ -206,11 +196,9 @@ public sealed class SimulatedRadio : IDisposable
             case [0x1A, 0x06, var on, ..]: DataMode = on == 1; return ok;
             case [0x1C, 0x00]: return [0x1C, 0x00, (byte)(Ptt ? 1 : 0)];
             case [0x1C, 0x00, var p]: SetPtt(p == 1); return ok;
-            case [0x1C, 0x01]: return [0x1C, 0x01, (byte)(TunerActive ? 1 : 0)];
             case [0x1C, 0x01, var t]: TunerActive = t != 0; return ok;
             case [0x15, 0x02]: return [0x15, 0x02, .. ToBcd(Ptt ? 0 : 120, 2, bigEndian: true)];
             case [0x15, 0x11]: return [0x15, 0x11, .. ToBcd(Ptt ? 140 : 0, 2, bigEndian: true)];
-            case [0x14, 0x0C]: return [0x14, 0x0C, .. ToBcd((KeyerSpeed - 6) * 255 / 42, 2, bigEndian: true)];
             case [0x14, 0x0C, _, _]: KeyerSpeed = 6 + (int)Math.Round((int)FromBcd(d[2..], bigEndian: true) * 42 / 255.0); return ok;
             case [0x17, 0xFF]: CwText = string.Empty; return ok;
             case [0x17, ..]: CwText += Encoding.ASCII.GetString(d[1..]); return ok;
@@ -237,7 +225,6 @@ public sealed class SimulatedRadio : IDisposable
 
     private void Record(string command)
     {
-        _commands.Add(command);
         CommandReceived?.Invoke(command);
     }
 

@@ -1,3 +1,5 @@
+// Stand-in for the remote-operation service's web host, for development and tests only: HTTPS on
+// 127.0.0.1 with a self-signed certificate, one JSON endpoint, and the release manifest and installer.
 namespace StationService;
 
 using System.Net;

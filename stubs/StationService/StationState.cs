@@ -1,3 +1,5 @@
+// Stand-in for the remote-operation service's accounts and actions, for development and tests only:
+// sign-in, bridge tokens, commands, heartbeats, audio signalling and live broadcasts, all in memory.
 namespace StationService;
 
 using System.Net;

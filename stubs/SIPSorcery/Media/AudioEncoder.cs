@@ -26,8 +26,8 @@ public sealed class AudioEncoder : IDisposable
 
     public List<AudioFormat> SupportedFormats { get; } = new()
     {
-        new AudioFormat(AudioCodecsEnum.PCMU, 0, 8000, 8000),
-        new AudioFormat(AudioCodecsEnum.PCMA, 8, 8000, 8000)
+        new AudioFormat(AudioCodecsEnum.PCMU, 8000, 8000),
+        new AudioFormat(AudioCodecsEnum.PCMA, 8000, 8000)
     };
 
     /// <summary>Encodes one byte per sample; any codec other than PCMU or PCMA throws

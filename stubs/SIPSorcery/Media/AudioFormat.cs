@@ -3,8 +3,8 @@
 
 namespace SIPSorceryMedia.Abstractions;
 
-public enum AudioCodecsEnum { PCMU, GSM, G723, PCMA, G722, G729, L16, OPUS, Unknown }
+public enum AudioCodecsEnum { PCMU, PCMA }
 
-/// <summary>An audio codec choice compared by value: codec, RTP payload type, the sample rate the
-/// encoder expects (<see cref="ClockRate"/>) and the rate RTP timestamps advance at.</summary>
-public readonly record struct AudioFormat(AudioCodecsEnum Codec, int FormatID, int ClockRate = 8000, int RtpClockRate = 8000);
+/// <summary>An audio codec choice compared by value: codec, the sample rate the encoder expects
+/// (<see cref="ClockRate"/>) and the rate RTP timestamps advance at.</summary>
+public readonly record struct AudioFormat(AudioCodecsEnum Codec, int ClockRate = 8000, int RtpClockRate = 8000);

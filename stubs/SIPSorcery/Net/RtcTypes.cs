@@ -6,40 +6,37 @@ using SIPSorceryMedia.Abstractions;
 
 namespace SIPSorcery.Net;
 
-public enum RTCSdpType { offer, pranswer, answer, rollback }
+public enum RTCSdpType { offer, answer }
 
-public enum RTCIceCredentialType { password, oauth }
+public enum RTCIceCredentialType { password }
 
-public enum RTCIceCandidateType { host, srflx, prflx, relay }
+public enum RTCIceCandidateType { host, relay }
 
-public enum RTCIceGatheringState { @new, gathering, complete }
+public enum RTCIceGatheringState { gathering, complete }
 
-public enum RTCIceConnectionState { closed, failed, disconnected, @new, checking, connected }
+public enum RTCIceConnectionState { closed, connected }
 
-public enum RTCPeerConnectionState { closed, failed, disconnected, @new, connecting, connected }
+public enum RTCPeerConnectionState { closed, failed, @new, connected }
 
-public enum RTCDataChannelState { connecting, open, closing, closed }
+public enum RTCDataChannelState { open, closed }
 
 public enum DataChannelPayloadProtocols
 {
-    WebRTC_DCEP,
     WebRTC_String,
     WebRTC_Binary_Partial,
     WebRTC_Binary,
-    WebRTC_String_Partial,
-    WebRTC_String_Empty,
-    WebRTC_Binary_Empty
+    WebRTC_String_Empty
 }
 
-public enum SDPMediaTypesEnum { audio, video, application, data, control, image, message }
+public enum SDPMediaTypesEnum { audio, application }
 
 /// <summary>RTP payload type numbers of the static formats (RFC 3551).</summary>
-public enum SDPWellKnownMediaFormatsEnum { PCMU = 0, GSM = 3, G723 = 4, PCMA = 8, G722 = 9, G729 = 18 }
+public enum SDPWellKnownMediaFormatsEnum { PCMU = 0, PCMA = 8 }
 
-public enum MediaStreamStatusEnum { SendRecv, SendOnly, RecvOnly, Inactive }
+public enum MediaStreamStatusEnum { SendRecv, SendOnly }
 
-/// <summary>Peer options. Only the ICE server list is kept; the bind address is ignored because
-/// the transport always binds 127.0.0.1, and no STUN lookup ever happens.</summary>
+/// <summary>Peer options, accepted and ignored: the transport always binds 127.0.0.1 and no
+/// STUN or TURN server is ever contacted.</summary>
 public sealed class RTCConfiguration
 {
     public List<RTCIceServer> iceServers { get; set; } = new();
@@ -47,7 +44,7 @@ public sealed class RTCConfiguration
     public bool X_DisableExternalIPResolutionOnStun { get; set; }
 }
 
-/// <summary>One STUN/TURN server entry; recorded but never contacted.</summary>
+/// <summary>One STUN/TURN server entry; never contacted.</summary>
 public sealed class RTCIceServer
 {
     public string urls { get; set; } = string.Empty;
@@ -97,14 +94,11 @@ public readonly struct SDPAudioVideoMediaFormat
 
     internal SDPWellKnownMediaFormatsEnum KnownFormat { get; }
 
-    /// <summary>Maps the payload type to its audio format: PCMU (0) and PCMA (8) at 8000 Hz,
-    /// G.722 (9) sampled at 16000 Hz with its historical 8000 Hz RTP clock; others give null.</summary>
-    internal AudioFormat? ToAudioFormat() => KnownFormat switch
+    /// <summary>Maps the payload type to its audio format: PCMU (0) or PCMA (8), both at 8000 Hz.</summary>
+    internal AudioFormat ToAudioFormat() => KnownFormat switch
     {
-        SDPWellKnownMediaFormatsEnum.PCMU => new AudioFormat(AudioCodecsEnum.PCMU, 0, 8000, 8000),
-        SDPWellKnownMediaFormatsEnum.PCMA => new AudioFormat(AudioCodecsEnum.PCMA, 8, 8000, 8000),
-        SDPWellKnownMediaFormatsEnum.G722 => new AudioFormat(AudioCodecsEnum.G722, 9, 16000, 8000),
-        _ => null
+        SDPWellKnownMediaFormatsEnum.PCMU => new AudioFormat(AudioCodecsEnum.PCMU, 8000, 8000),
+        _ => new AudioFormat(AudioCodecsEnum.PCMA, 8000, 8000)
     };
 }
 

@@ -8,7 +8,7 @@ namespace SIPSorceryMedia.Windows;
 
 /// <summary>
 /// A Windows sound-card endpoint without any device I/O: no devices are listed, no samples are
-/// captured or played, and the lifecycle methods only record the state they were asked for.
+/// captured or played, and the format and lifecycle methods do nothing.
 /// </summary>
 public sealed class WindowsAudioEndPoint
 {
@@ -17,8 +17,6 @@ public sealed class WindowsAudioEndPoint
     public WindowsAudioEndPoint(AudioEncoder encoder, int audioOutDeviceIndex = -1, int audioInDeviceIndex = -1)
     {
         _encoder = encoder;
-        AudioOutDeviceIndex = audioOutDeviceIndex;
-        AudioInDeviceIndex = audioInDeviceIndex;
     }
 
     // Without devices there is nothing to capture or fail, so these events exist for the callers'
@@ -29,47 +27,25 @@ public sealed class WindowsAudioEndPoint
     public event Action<uint, byte[]>? OnAudioSourceEncodedSample;
 #pragma warning restore CS0067
 
-    public int AudioOutDeviceIndex { get; }
-    public int AudioInDeviceIndex { get; }
-    public AudioFormat? SourceFormat { get; private set; }
-    public AudioFormat? SinkFormat { get; private set; }
-    public bool IsStarted { get; private set; }
-    public bool IsSinkPaused { get; private set; }
-    public bool IsClosed { get; private set; }
-
     /// <summary>Always empty: no Windows capture devices exist on this machine.</summary>
     public static List<string> GetAvailableAudioInputDevices() => new();
 
     /// <summary>A copy of the encoder's formats.</summary>
     public List<AudioFormat> GetAudioSourceFormats() => _encoder.SupportedFormats.ToList();
 
-    public void SetAudioSourceFormat(AudioFormat format) => SourceFormat = format;
-
-    public void SetAudioSinkFormat(AudioFormat format) => SinkFormat = format;
-
-    public Task Start()
+    public void SetAudioSourceFormat(AudioFormat format)
     {
-        IsStarted = true;
-        IsClosed = false;
-        return Task.CompletedTask;
     }
 
-    public Task PauseAudioSink()
+    public void SetAudioSinkFormat(AudioFormat format)
     {
-        IsSinkPaused = true;
-        return Task.CompletedTask;
     }
 
-    public Task ResumeAudioSink()
-    {
-        IsSinkPaused = false;
-        return Task.CompletedTask;
-    }
+    public Task Start() => Task.CompletedTask;
 
-    public Task Close()
-    {
-        IsStarted = false;
-        IsClosed = true;
-        return Task.CompletedTask;
-    }
+    public Task PauseAudioSink() => Task.CompletedTask;
+
+    public Task ResumeAudioSink() => Task.CompletedTask;
+
+    public Task Close() => Task.CompletedTask;
 }
