@@ -9,8 +9,7 @@ for (var i = 0; i < args.Length - 1; i++)
     if (args[i] == "--family") family = args[i + 1];
     else if (args[i] == "--link") link = args[i + 1];
 }
-// By default the port is linked under the temp folder with a tty name, where the bridge's port
-// list looks for virtual serial ports.
+// By default the port is linked under the temp folder with a tty name.
 link ??= Path.Combine(Path.GetTempPath(), "ttyRadioSim-" + family.ToLowerInvariant());
 
 using var radio = SimulatedRadio.Start(family, link);
