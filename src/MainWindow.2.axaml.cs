@@ -73,8 +73,11 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        // The flag is set only after all manifest checks pass. The finally block clears it on
-        // every exit, including the idle timeout and exceptions.
+        // The flag is set only after all manifest checks pass, and checked again here because
+        // another check may have begun while this one fetched the manifest. The finally block
+        // clears it on every exit, including the idle timeout and exceptions.
+        if (_updateInProgress)
+            return;
         _updateInProgress = true;
         try
         {

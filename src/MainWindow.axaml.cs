@@ -45,9 +45,13 @@ public sealed partial class MainWindow : Window
             return element;
         }
 
-        // Each call opens the asset stream again and decodes a new Bitmap. The window icon and
-        // every badge therefore get their own instance.
-        Bitmap LoadIcon() => new Bitmap(AssetLoader.Open(IconUri));
+        // Each call opens the asset stream again and decodes a new Bitmap, then closes the stream.
+        // The window icon and every badge therefore get their own instance.
+        Bitmap LoadIcon()
+        {
+            using var stream = AssetLoader.Open(IconUri);
+            return new Bitmap(stream);
+        }
 
         // The "label" style class is shared with ComPortLabel, which is built by hand because it
         // needs a Name so its text can be changed.

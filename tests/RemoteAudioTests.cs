@@ -68,13 +68,21 @@ public sealed class RemoteAudioTests
         Assert.True(Ok(keyed));
         Assert.Equal("pcm", keyed.GetProperty("transmitPath").GetString());
         await Service.EventuallyAsync(() => Task.FromResult(radio.Ptt ? "keyed" : null));
-        frames.Cancel();
-        await sending;
 
         acks = remote.Messages("hrl-ptt", "ptt-ack").Count;
         remote.Text("hrl-ptt", new { type = "ptt", value = false });
         Assert.Equal("release", (await remote.NextAsync("hrl-ptt", "ptt-ack", acks)).GetProperty("reason").GetString());
         await Service.EventuallyAsync(() => Task.FromResult(radio.Ptt ? null : "unkeyed"));
+
+        // A heartbeat holding a key-down and then a disconnect leaves the radio unkeyed, even with
+        // fresh frames arriving.
+        await StationBridgeEngineTests.QueueAsync(1, "ptt", "1");
+        var disconnect = await StationBridgeEngineTests.QueueAsync(1, "disconnect", "");
+        Assert.True((await StationBridgeEngineTests.ResultAsync(1, disconnect)).GetProperty("success").GetBoolean());
+        await Task.Delay(1000);
+        Assert.False(radio.Ptt);
+        frames.Cancel();
+        await sending;
 
         // The meter stream runs every 150 ms on the PTT channel and carries the radio's frequency.
         var meters = remote.Messages("hrl-ptt", "meter");

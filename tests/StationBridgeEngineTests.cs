@@ -7,14 +7,14 @@ namespace DorviVel.StationBridge.Tests;
 /// <summary>Commands from the service's heartbeat and telemetry, through StationBridgeEngine.</summary>
 public sealed class StationBridgeEngineTests
 {
-    private static async Task<JsonElement> ResultAsync(int account, long id) =>
+    internal static async Task<JsonElement> ResultAsync(int account, long id) =>
         (await Service.EventuallyAsync(async () =>
         {
             var result = (await Service.CallAsync("remote-command-result", new { id }, account)).GetProperty("result");
             return result.ValueKind == JsonValueKind.Object ? (JsonElement?)result : null;
         }))!.Value;
 
-    private static async Task<long> QueueAsync(int account, string type, string value) =>
+    internal static async Task<long> QueueAsync(int account, string type, string value) =>
         (await Service.CallAsync("remote-command-queue", new { commandType = type, commandValue = value }, account)).GetProperty("id").GetInt64();
 
     [Fact]

@@ -90,7 +90,7 @@ public sealed class BridgeNativeApiClient : IDisposable
 
     public async Task<string> ValidateAsync(CancellationToken cancellationToken)
     {
-        var obj = await CallAsync("bridge-validate", null, cancellationToken);
+        using var obj = await CallAsync("bridge-validate", null, cancellationToken);
         return ReadString(obj.RootElement, "bridgeName", "Home Station");
     }
 
@@ -116,7 +116,7 @@ public sealed class BridgeNativeApiClient : IDisposable
             ["txPowerLevel"] = state.TxLevel,
             ["ptt"] = state.Ptt
         };
-        var obj = await CallAsync("bridge-heartbeat", payload, cancellationToken);
+        using var obj = await CallAsync("bridge-heartbeat", payload, cancellationToken);
         var commands = new List<BridgeCommand>();
         // A missing or non-array "commands" field yields an empty list, not an error.
         if (!obj.RootElement.TryGetProperty("commands", out var items) || items.ValueKind != JsonValueKind.Array)
@@ -143,7 +143,7 @@ public sealed class BridgeNativeApiClient : IDisposable
         string message,
         CancellationToken cancellationToken)
     {
-        await CallAsync("bridge-result", new Dictionary<string, object?>
+        using var _ = await CallAsync("bridge-result", new Dictionary<string, object?>
         {
             ["commandId"] = commandId,
             ["success"] = success,
@@ -156,7 +156,7 @@ public sealed class BridgeNativeApiClient : IDisposable
     /// </summary>
     public async Task<AudioSessionSpec?> CurrentAudioSessionAsync(CancellationToken cancellationToken)
     {
-        var obj = await CallAsync("audio-session-current", null, cancellationToken);
+        using var obj = await CallAsync("audio-session-current", null, cancellationToken);
         var sessionKey = ReadString(obj.RootElement, "sessionKey");
         if (string.IsNullOrWhiteSpace(sessionKey))
         {
@@ -173,7 +173,7 @@ public sealed class BridgeNativeApiClient : IDisposable
         object payload,
         CancellationToken cancellationToken)
     {
-        await CallAsync("audio-signal-send", new Dictionary<string, object?>
+        using var _ = await CallAsync("audio-signal-send", new Dictionary<string, object?>
         {
             ["role"] = "bridge",
             ["sessionKey"] = sessionKey,
@@ -187,7 +187,7 @@ public sealed class BridgeNativeApiClient : IDisposable
         long afterId,
         CancellationToken cancellationToken)
     {
-        var obj = await CallAsync("audio-signal-poll", new Dictionary<string, object?>
+        using var obj = await CallAsync("audio-signal-poll", new Dictionary<string, object?>
         {
             ["role"] = "bridge",
             ["sessionKey"] = sessionKey,
@@ -217,7 +217,7 @@ public sealed class BridgeNativeApiClient : IDisposable
 
     public async Task<LiveBroadcastSpec> StartLiveAsync(RigState state, CancellationToken cancellationToken)
     {
-        var obj = await CallAsync("live-start", RigPayload(state), cancellationToken);
+        using var obj = await CallAsync("live-start", RigPayload(state), cancellationToken);
         return new LiveBroadcastSpec(
             ReadLong(obj.RootElement, "broadcastId"),
             ReadString(obj.RootElement, "slug"),
@@ -229,12 +229,12 @@ public sealed class BridgeNativeApiClient : IDisposable
     {
         var payload = RigPayload(state);
         payload["broadcastId"] = broadcastId;
-        await CallAsync("live-heartbeat", payload, cancellationToken);
+        using var _ = await CallAsync("live-heartbeat", payload, cancellationToken);
     }
 
     public async Task StopLiveAsync(long broadcastId, CancellationToken cancellationToken)
     {
-        await CallAsync("live-stop", new Dictionary<string, object?>
+        using var _ = await CallAsync("live-stop", new Dictionary<string, object?>
         {
             ["broadcastId"] = broadcastId
         }, cancellationToken);
@@ -242,7 +242,7 @@ public sealed class BridgeNativeApiClient : IDisposable
 
     public async Task<IReadOnlyList<LiveSignalMessage>> PollLiveSignalsAsync(long broadcastId, CancellationToken cancellationToken)
     {
-        var obj = await CallAsync("live-signal-poll", new Dictionary<string, object?>
+        using var obj = await CallAsync("live-signal-poll", new Dictionary<string, object?>
         {
             ["broadcastId"] = broadcastId
         }, cancellationToken);
@@ -274,7 +274,7 @@ public sealed class BridgeNativeApiClient : IDisposable
         object payload,
         CancellationToken cancellationToken)
     {
-        await CallAsync("live-signal-send", new Dictionary<string, object?>
+        using var _ = await CallAsync("live-signal-send", new Dictionary<string, object?>
         {
             ["broadcastId"] = broadcastId,
             ["viewerToken"] = viewerToken,
@@ -413,11 +413,11 @@ public sealed class BridgeNativeApiClient : IDisposable
             : fallback;
 
     /// <summary>
-    /// Returns 0 when the property is missing or does not fit in a long, so callers cannot tell 0
-    /// apart from absent.
+    /// Returns 0 when the property is missing, is not a JSON number (such as a string or null) or
+    /// does not fit in a long, so callers cannot tell 0 apart from absent.
     /// </summary>
     private static long ReadLong(JsonElement element, string name)
-        => element.TryGetProperty(name, out var value) && value.TryGetInt64(out var v) ? v : 0;
+        => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var v) ? v : 0;
 
     public void Dispose()
     {

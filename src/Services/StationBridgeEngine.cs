@@ -127,8 +127,10 @@ public sealed class StationBridgeEngine : IAsyncDisposable
                 var commands = await _api.HeartbeatAsync(_rig.State, cancellationToken);
                 // Only the highest-Id PTT command in a batch is executed; earlier PTT requests in
                 // the same heartbeat are superseded, so a stale key-up or key-down is not
-                // replayed.
+                // replayed. A disconnect with a higher Id supersedes it too, so it is not keyed
+                // again after the disconnect released PTT.
                 var ptt = commands.Where(x => NormalizeType(x.Type) == "ptt").OrderBy(x => x.Id).LastOrDefault();
+                if (ptt is not null && commands.Any(x => NormalizeType(x.Type) == "disconnect" && x.Id > ptt.Id)) ptt = null;
                 // Non-PTT commands run first so that frequency, mode or tuner changes land before
                 // the radio is keyed or unkeyed by the final PTT state.
                 foreach (var command in commands.Where(x => NormalizeType(x.Type) != "ptt"))
@@ -242,7 +244,7 @@ public sealed class StationBridgeEngine : IAsyncDisposable
                         // A missing action falls back to "stop" and a missing or non-integer slot
                         // falls back to 1.
                         var action = root.TryGetProperty("action", out var a) ? a.GetString() ?? "stop" : "stop";
-                        var slot = root.TryGetProperty("slot", out var s) && s.TryGetInt32(out var n) ? n : 1;
+                        var slot = root.TryGetProperty("slot", out var s) && s.ValueKind == JsonValueKind.Number && s.TryGetInt32(out var n) ? n : 1;
                         await _rig.ControlVoiceAsync(action, slot, cancellationToken);
                     }
                     break;

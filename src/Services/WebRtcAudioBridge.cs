@@ -181,13 +181,17 @@ public sealed class WebRtcAudioBridge : IAsyncDisposable
                     new SDPAudioVideoMediaFormat(
                         SDPWellKnownMediaFormatsEnum.PCMU)
                 }));
-            peer.OnRtpPacketReceived += (IPEndPoint _, SDPMediaTypesEnum mediaType, RTPPacket packet) =>
+            peer.OnRtpPacketReceived += (IPEndPoint endpoint, SDPMediaTypesEnum mediaType, RTPPacket packet) =>
             {
                 // Only non-empty audio RTP counts as remote microphone traffic; these counters are
                 // what KeyWithFreshAudioAsync reads to judge freshness.
                 if (mediaType != SDPMediaTypesEnum.audio || packet.Payload is not { Length: > 0 }) return;
                 Interlocked.Increment(ref _remoteMicRtpPackets);
                 Interlocked.Exchange(ref _lastRemoteMicRtpAtUnixMs, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+                // The endpoint plays the remote microphone into the radio's TX input only while its
+                // sink is resumed, as it is when RTP carries the transmission.
+                windowsAudio.GotAudioRtp(endpoint, packet.Header.SyncSource, packet.Header.SequenceNumber, packet.Header.Timestamp,
+                    packet.Header.PayloadType, packet.Header.MarkerBit == 1, packet.Payload);
             };
             if (hasInputs) peer.OnAudioFormatsNegotiated += formats =>
             {
@@ -498,6 +502,7 @@ public sealed class WebRtcAudioBridge : IAsyncDisposable
             Log?.Invoke("Safety watchdog released FT-710 PTT after 45 seconds.");
         }
         catch (OperationCanceledException) { }
+        catch (Exception ex) { Log?.Invoke("Safety watchdog could not release FT-710 PTT: " + ex.Message); }
     }
 
     private async Task HandleReliableCommandAsync(string raw, RTCDataChannel channel)
@@ -607,7 +612,8 @@ public sealed class WebRtcAudioBridge : IAsyncDisposable
     {
         var action = ReadString(payload, "action");
         // The slot defaults to 1 when it is missing or not an Int32.
-        var slot = payload.TryGetProperty("slot", out var s) && s.TryGetInt32(out var n) ? n : 1;
+        var slot = payload.ValueKind == JsonValueKind.Object && payload.TryGetProperty("slot", out var s) &&
+            s.ValueKind == JsonValueKind.Number && s.TryGetInt32(out var n) ? n : 1;
         await _rig.ControlVoiceAsync(action, slot);
         return new { message = $"FT-710 voice command {action} completed for slot {slot}." };
     }
@@ -826,7 +832,7 @@ public sealed class WebRtcAudioBridge : IAsyncDisposable
         result = default;
         if (element.ValueKind != JsonValueKind.Object || !element.TryGetProperty(name, out var value))
             return false;
-        if (value.TryGetInt64(out result))
+        if (value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out result))
             return true;
         // Numeric strings are accepted too; for example "7074000" reads as 7074000.
         return value.ValueKind == JsonValueKind.String && long.TryParse(value.GetString(), out result);

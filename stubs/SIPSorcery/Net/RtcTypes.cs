@@ -78,10 +78,22 @@ public sealed class RTCIceCandidateInit
     public string? usernameFragment { get; set; }
 }
 
-/// <summary>A received RTP packet; only the payload is carried by the transport.</summary>
+/// <summary>A received RTP packet; only the payload is carried by the transport, so the header
+/// fields stay zero.</summary>
 public sealed class RTPPacket
 {
+    public RTPHeader Header { get; } = new();
     public byte[] Payload { get; set; } = Array.Empty<byte>();
+}
+
+/// <summary>The header fields the program hands on to the audio endpoint.</summary>
+public sealed class RTPHeader
+{
+    public uint SyncSource { get; set; }
+    public ushort SequenceNumber { get; set; }
+    public uint Timestamp { get; set; }
+    public int PayloadType { get; set; }
+    public int MarkerBit { get; set; }
 }
 
 /// <summary>One static media format offered by a track.</summary>

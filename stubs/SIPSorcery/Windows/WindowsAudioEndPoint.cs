@@ -1,6 +1,7 @@
 // Stand-in for the SIPSorcery WebRTC library, written only from this program's callers. It carries
 // audio and data-channel traffic over a loopback UDP JSON transport instead of ICE/DTLS/SCTP/SRTP.
 
+using System.Net;
 using SIPSorcery.Media;
 using SIPSorceryMedia.Abstractions;
 
@@ -38,6 +39,11 @@ public sealed class WindowsAudioEndPoint
     }
 
     public void SetAudioSinkFormat(AudioFormat format)
+    {
+    }
+
+    /// <summary>Received audio for the output device; without one it has nowhere to play.</summary>
+    public void GotAudioRtp(IPEndPoint remoteEndPoint, uint ssrc, uint seqnum, uint timestamp, int payloadID, bool marker, byte[] payload)
     {
     }
 
