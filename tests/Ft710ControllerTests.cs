@@ -47,7 +47,7 @@ public sealed class Ft710ControllerTests
             var watch = Stopwatch.StartNew();
             Assert.Equal(28, await rig.SendCwAsync("CQ CQ CQ DE W1AW W1AW W1AW K", 60));
             Assert.True(watch.Elapsed >= TimeSpan.FromSeconds(4.7), $"Second piece sent after {watch.Elapsed}.");
-            Assert.EndsWith("W1AW W1 AW K ", sim.CwText);
+            await WaitUntil(() => sim.CwText.EndsWith("W1AW W1 AW K "));
         }
         if (family == "yaesu")
         {
