@@ -181,7 +181,8 @@ public sealed class MainWindowTests
             Click(window, "StartStopButton");
             await UntilAsync(() => Text(window, "TopStatusText") == "OFFLINE");
             Assert.Equal("OFFLINE", Text(window, "CatStateText"));
-            Assert.False(new SettingsStore().Load().WasRunning);
+            // The window goes offline before the stop's settings are written.
+            await UntilAsync(() => !new SettingsStore().Load().WasRunning);
         }
         finally { await CloseAsync(window); }
     }

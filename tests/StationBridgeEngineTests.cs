@@ -35,9 +35,10 @@ public sealed class StationBridgeEngineTests
         Assert.Contains("Unknown", (await ResultAsync(4, unknown)).GetProperty("message").GetString());
         // Band lock is on by default: 15 MHz is outside every amateur band.
         Assert.False((await ResultAsync(4, outOfBand)).GetProperty("success").GetBoolean());
+        // The radio reads its port on its own thread, so the last command may land just after its result.
+        await Service.EventuallyAsync(() => Task.FromResult(radio.VoiceSlot == 2 ? "played" : null));
         Assert.Equal(7_074_000, radio.FrequencyHz);
         Assert.Equal("C", radio.Mode); // MD0C; is DATA-USB
-        Assert.Equal(2, radio.VoiceSlot);
 
         // The next heartbeat reports the radio as it now stands.
         var state = await Service.EventuallyAsync(async () =>
