@@ -288,18 +288,18 @@ public sealed partial class MainWindow : Window
         RefreshRigButton.Click += async (_, _) => await RefreshRigAsync();
         StationTabButton.Click += (_, _) => ShowTab(about: false);
         AboutTabButton.Click += (_, _) => ShowTab(about: true);
-        AboutWebsiteButton.Click += (_, _) => OpenAboutLink(WebsiteUrl);
-        AboutHelpButton.Click += (_, _) => OpenAboutLink(HelpUrl);
-        AboutSupportButton.Click += (_, _) => OpenAboutLink(SupportUrl);
-        LoginSupportButton.Click += (_, _) => OpenAboutLink(SupportUrl);
-        SupportButton.Click += (_, _) => OpenAboutLink(SupportUrl);
+        AboutWebsiteButton.Click += (_, _) => OpenInBrowser(WebsiteUrl);
+        AboutHelpButton.Click += (_, _) => OpenInBrowser(HelpUrl);
+        AboutSupportButton.Click += (_, _) => OpenInBrowser(SupportUrl);
+        LoginSupportButton.Click += (_, _) => OpenInBrowser(SupportUrl);
+        SupportButton.Click += (_, _) => OpenInBrowser(SupportUrl);
         CheckUpdatesButton.Click += async (_, _) => await CheckForUpdateManuallyAsync();
         RadioModelBox.SelectionChanged += (_, _) => OnRadioChanged();
         BroadcastToggle.IsCheckedChanged += async (_, _) => await OnBroadcastToggleChangedAsync();
         CopyShareButton.Click += async (_, _) => await CopyShareLinkAsync();
         OpenShareButton.Click += (_, _) =>
         {
-            if (!string.IsNullOrWhiteSpace(ShareUrlBox.Text)) OpenAboutLink(ShareUrlBox.Text);
+            if (!string.IsNullOrWhiteSpace(ShareUrlBox.Text)) OpenInBrowser(ShareUrlBox.Text);
         };
 
         // The engine raises its events from background loops; controls are only touched on the

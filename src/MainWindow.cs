@@ -210,7 +210,7 @@ public sealed partial class MainWindow : Window
         AboutTabButton.Classes.Set("primary", about);
     }
 
-    private static void OpenAboutLink(string url)
+    private static void OpenInBrowser(string url)
     {
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { /* a missing browser isn't worth a crash */ }
     }

@@ -25,10 +25,10 @@ public sealed class Ft710LiveAudioCapture : IAsyncDisposable
     private bool _closing;
 
     public event Action<uint, byte[]>? EncodedSample;
-    public event Action<string>? Error;
+    public event Action<string>? Log;
     public long PacketCount { get; private set; }
     public DateTimeOffset LastFrameAt { get; private set; } = DateTimeOffset.MinValue;
-    public double LastPeakDb { get; private set; } = -120;
+    public double LastRmsDb { get; private set; } = -120;
     public int CaptureRate => _captureRate;
     public string DeviceName => _deviceName;
 
@@ -84,7 +84,7 @@ public sealed class Ft710LiveAudioCapture : IAsyncDisposable
             // the input while this one was waiting.
             if (_closing || _capture is null || DateTimeOffset.UtcNow - LastFrameAt <= TimeSpan.FromSeconds(3))
                 return;
-            Error?.Invoke("FT-710 receiver capture stalled; reopening the saved USB input automatically.");
+            Log?.Invoke("FT-710 receiver capture stalled; reopening the saved USB input automatically.");
             StopAndDisposeCapture();
             _rateAttempt = 0;
             StartCaptureAtNextSupportedRate();
@@ -134,7 +134,7 @@ public sealed class Ft710LiveAudioCapture : IAsyncDisposable
                 _captureRate = rate;
                 _captureChannels = sourceChannels;
                 LastFrameAt = DateTimeOffset.UtcNow;
-                Error?.Invoke($"FT-710 receiver capture active on {_deviceName} at {rate / 1000.0:0.#} kHz.");
+                Log?.Invoke($"FT-710 receiver capture active on {_deviceName} at {rate / 1000.0:0.#} kHz.");
                 return;
             }
             catch (Exception ex)
@@ -196,18 +196,18 @@ public sealed class Ft710LiveAudioCapture : IAsyncDisposable
             // The RTP timestamp advances by the sample count scaled to the RTP clock. For example,
             // 160 samples at an 8000 Hz clock rate with an 8000 RTP clock give 160. It is never
             // less than 1.
-            var rtpTimestamp = (uint)Math.Max(1, Math.Round(delivered.Length / (double)webRtcRate * selected.RtpClockRate));
+            var durationRtpUnits = (uint)Math.Max(1, Math.Round(delivered.Length / (double)webRtcRate * selected.RtpClockRate));
             PacketCount++;
             LastFrameAt = DateTimeOffset.UtcNow;
             var rms = Math.Sqrt(squaredEnergy / sourceSamples);
             // RMS is converted to dBFS with a floor of -120. For example, an RMS of 0.1 gives -20
             // dB, and near-silence reports -120.
-            LastPeakDb = rms <= 0.000001 ? -120 : Math.Max(-120, 20 * Math.Log10(rms));
-            EncodedSample?.Invoke(rtpTimestamp, encoded);
+            LastRmsDb = rms <= 0.000001 ? -120 : Math.Max(-120, 20 * Math.Log10(rms));
+            EncodedSample?.Invoke(durationRtpUnits, encoded);
         }
         catch (Exception ex)
         {
-            Error?.Invoke($"FT-710 receiver frame: {ex.Message}");
+            Log?.Invoke($"FT-710 receiver frame: {ex.Message}");
         }
     }
 
@@ -215,7 +215,7 @@ public sealed class Ft710LiveAudioCapture : IAsyncDisposable
     {
         if (_closing || args.Exception is null)
             return;
-        Error?.Invoke($"FT-710 receiver capture stopped: {args.Exception.Message}");
+        Log?.Invoke($"FT-710 receiver capture stopped: {args.Exception.Message}");
         // Recovery runs without being awaited. The lifecycle gate serialises it with start, health
         // checks and disposal.
         _ = RecoverAfterStopAsync();
@@ -239,7 +239,7 @@ public sealed class Ft710LiveAudioCapture : IAsyncDisposable
         }
         catch (Exception ex)
         {
-            Error?.Invoke($"FT-710 receiver recovery: {ex.Message}");
+            Log?.Invoke($"FT-710 receiver recovery: {ex.Message}");
         }
         finally
         {

@@ -50,13 +50,13 @@ public sealed class StationBridgeEngine : IAsyncDisposable
             _api.Configure(settings.ApiUrl, bridgeToken);
             BridgeName = await _api.ValidateAsync(cancellationToken);
             var radio = RadioCatalog.Find(settings.RadioModel);
-            byte custom = 0;
+            byte civAddress = 0;
             // Accepts forms like "94", "94h" or "0x94"; anything that is not valid hex leaves the
-            // custom address at 0.
+            // CI-V address at 0.
             var cleanCiv = (settings.CivAddress ?? string.Empty).Trim().TrimEnd('h', 'H').Replace("0x", "", StringComparison.OrdinalIgnoreCase);
             if (byte.TryParse(cleanCiv, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out var parsedCiv))
-                custom = parsedCiv;
-            _rig.Configure(radio, custom, settings.PttMethod, settings.HamlibAddress, settings.HamlibModel);
+                civAddress = parsedCiv;
+            _rig.Configure(radio, civAddress, settings.PttMethod, settings.HamlibAddress, settings.HamlibModel);
             // Negative minutes are treated as 0, which the log line below reports as no time
             // limit; for example 3 minutes becomes 180 seconds.
             _rig.TxLimitSeconds = Math.Max(0, settings.TxLimitMinutes) * 60;

@@ -12,7 +12,7 @@ namespace RadioSimulator;
 public sealed class SimulatedRadio : IDisposable
 {
     private const byte IcomAddress = 0x94;
-    private const byte Controller = 0xE0;
+    private const byte ControllerAddress = 0xE0;
     private readonly object _lock = new();
     private readonly List<byte> _pending = new();
     private readonly string[] _keyerMemory = new string[6];
@@ -179,7 +179,7 @@ public sealed class SimulatedRadio : IDisposable
             if (!Silent) Write(frame);
             if (frame[2] != IcomAddress) continue;
             var reply = Icom(frame[4..^1]);
-            if (!Silent) Write([0xFE, 0xFE, Controller, IcomAddress, .. reply, 0xFD]);
+            if (!Silent) Write([0xFE, 0xFE, ControllerAddress, IcomAddress, .. reply, 0xFD]);
         }
     }
 
