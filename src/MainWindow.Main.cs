@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Net.Http;
 using System.Security.Cryptography;
 using Avalonia.Controls;
-using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using DorviVel.StationBridge.Models;

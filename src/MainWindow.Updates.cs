@@ -1,9 +1,5 @@
 using Avalonia.Controls;
-using Avalonia.Interactivity;
 using System.Text.Json;
-using Avalonia.Media;
-using DorviVel.StationBridge.Models;
-using DorviVel.StationBridge.Services;
 
 namespace DorviVel.StationBridge;
 

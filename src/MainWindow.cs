@@ -1,9 +1,6 @@
 using System.Net.Http;
-using System.Text.Json;
-using System.Net.Http.Json;
 using System.Diagnostics;
 using Microsoft.Win32;
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using DorviVel.StationBridge.Models;
@@ -172,7 +169,7 @@ public sealed partial class MainWindow : Window
                     // Hamlib gets 15 seconds against 4 for direct CAT; the timeout covers only
                     // ConnectAsync, not the settle delay after it.
                     using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(radio.Family == RigFamily.Hamlib ? 15 : 4));
-                    await rig.ConnectAsync(_settings.ComPort!, baud, timeout.Token);
+                    await rig.ConnectAsync(_settings.ComPort, baud, timeout.Token);
                     // Gives the controller time to poll frequency and mode so State holds values
                     // rather than defaults before it is reported.
                     await Task.Delay(1500);
@@ -377,7 +374,7 @@ public sealed partial class MainWindow : Window
     {
         StartStopButton.IsEnabled = false;
         // Turning broadcast off first stops live use before the engine drops the link.
-        BroadcastToggle.IsChecked = false; // stand the station down before the bridge drops
+        BroadcastToggle.IsChecked = false;
         await _engine.StopAsync();
         StartStopButton.Content = "Start Station Bridge";
         StartStopButton.Classes.Remove("danger");

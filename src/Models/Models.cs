@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace DorviVel.StationBridge.Models;
 
 /// <summary>An audio device as listed by the system; a negative index has no number shown.</summary>

@@ -66,7 +66,7 @@ public static class RadioCatalog
     public static readonly IReadOnlyList<RadioDefinition> All = new List<RadioDefinition>
     {
         // Yaesu — FT-DX family (ASCII CAT).
-        new("Yaesu FT-710", RigFamily.YaesuFt710, 38400),
+        new(DefaultName, RigFamily.YaesuFt710, 38400),
         new("Yaesu FTDX10", RigFamily.Yaesu, 38400),
         new("Yaesu FTDX101D / FTDX101MP", RigFamily.Yaesu, 38400),
         new("Yaesu FT-991 / FT-991A", RigFamily.Yaesu, 38400),

@@ -5,13 +5,13 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using DorviVel.StationBridge.Models;
 
-/// <summary>
-/// Reported in every heartbeat and live payload as radioModel; changing it changes what the service
-/// shows for this station.
-/// </summary>
 public sealed class BridgeNativeApiClient : IDisposable
 {
-    public string RadioModel { get; set; } = "Yaesu FT-710";
+    /// <summary>
+    /// Reported in every heartbeat and live payload as radioModel; changing it changes what the service
+    /// shows for this station.
+    /// </summary>
+    public string RadioModel { get; set; } = RadioCatalog.DefaultName;
 
     /// <summary>
     /// Every request shares this 15-second limit, including sign-in and polling.

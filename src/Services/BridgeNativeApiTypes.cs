@@ -1,5 +1,4 @@
 using System.Text.Json;
-using SIPSorcery.Net;
 
 namespace DorviVel.StationBridge.Services;
 

@@ -1,5 +1,4 @@
 using NAudio.Wave;
-using System.Runtime.InteropServices;
 using SIPSorceryMedia.Abstractions;
 using SIPSorcery.Media;
 
@@ -146,7 +145,6 @@ public sealed class Ft710LiveAudioCapture : IAsyncDisposable
                     capture.RecordingStopped -= OnRecordingStopped;
                     capture.Dispose();
                 }
-                continue;
             }
             }
         }

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Text.Json;
 using DorviVel.StationBridge.Models;
-using NAudio.Wave;
 using SIPSorcery.Media;
 using SIPSorcery.Net;
 using SIPSorceryMedia.Windows;
@@ -175,7 +174,7 @@ public sealed class WebRtcAudioBridge : IAsyncDisposable
             _audio = windowsAudio;
             peer.addTrack(new MediaStreamTrack(
                 hasInputs ? SDPMediaTypesEnum.audio : SDPMediaTypesEnum.application,
-                hasInputs ? false : true,
+                !hasInputs,
                 new List<SDPAudioVideoMediaFormat>
                 {
                     new SDPAudioVideoMediaFormat(
@@ -669,7 +668,7 @@ public sealed class WebRtcAudioBridge : IAsyncDisposable
         var normalized = value.StartsWith("candidate:", StringComparison.OrdinalIgnoreCase) ? value : "candidate:" + value;
         var signal = new LocalIceSignal(
             normalized,
-            string.IsNullOrWhiteSpace(candidate.sdpMid) ? "0" : candidate.sdpMid!,
+            string.IsNullOrWhiteSpace(candidate.sdpMid) ? "0" : candidate.sdpMid,
             candidate.sdpMLineIndex,
             candidate.usernameFragment ?? string.Empty,
             candidate.type == RTCIceCandidateType.relay || normalized.Contains(" typ relay", StringComparison.OrdinalIgnoreCase));

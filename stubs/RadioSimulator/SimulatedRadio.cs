@@ -199,7 +199,7 @@ public sealed class SimulatedRadio : IDisposable
             case [0x1C, 0x01, var t]: TunerActive = t != 0; return ok;
             case [0x15, 0x02]: return [0x15, 0x02, .. ToBcd(Ptt ? 0 : 120, 2, bigEndian: true)];
             case [0x15, 0x11]: return [0x15, 0x11, .. ToBcd(Ptt ? 140 : 0, 2, bigEndian: true)];
-            case [0x14, 0x0C, _, _]: KeyerSpeed = 6 + (int)Math.Round((int)FromBcd(d[2..], bigEndian: true) * 42 / 255.0); return ok;
+            case [0x14, 0x0C, _, _]: KeyerSpeed = 6 + (int)Math.Round(FromBcd(d[2..], bigEndian: true) * 42 / 255.0); return ok;
             case [0x17, 0xFF]: CwText = string.Empty; return ok;
             case [0x17, ..]: CwText += Encoding.ASCII.GetString(d[1..]); return ok;
             default: return ng;
